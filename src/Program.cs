@@ -234,11 +234,11 @@ namespace Analyze8EX
 
 									// Perform relocations
 									_WriteLine(string.Format("Performing relocation replacements with base address {0}...", baseAddress.ToString("X08")));
-									// Each entry writes its 3-byte little-endian value at its
-									// offset inside appCodeData; baseAddress is only printed.
+									// Each entry writes base address plus its value, 3 bytes
+									// little-endian, at its offset inside appCodeData.
 									foreach (var relocation in relocationTable)
 									{
-										var relocationBytes = Utilities.GetLEArray(relocation.Value, 3);
+										var relocationBytes = Utilities.GetLEArray(baseAddress + relocation.Value, 3);
 										for (int i = 0; i < relocationBytes.Length; i++)
 											appCodeData[relocation.Key + i] = relocationBytes[i];
 									}
@@ -255,6 +255,7 @@ namespace Analyze8EX
 									{
 										newPath = outputPath + "_calls.txt";
 										_WriteLine(string.Format("Saving calls to {0}...", newPath), ConsoleColor.Yellow);
+										File.Delete(newPath);
 
 										// CD XX XX XX
 										for (int i = 0; i < appCodeData.Length - 3; i++)
@@ -263,8 +264,7 @@ namespace Analyze8EX
 												string callString = appCodeData[i + 3].ToString("X02");
 												callString += appCodeData[i + 2].ToString("X02");
 												callString += appCodeData[i + 1].ToString("X02");
-												// Appending means an existing calls file from an
-												// earlier run keeps its lines.
+												// The file was deleted above, so it holds this run's calls only.
 												File.AppendAllLines(newPath, new string[] { callString });
 											}
 									}
