@@ -116,9 +116,9 @@ namespace Analyze8EX
 							case 0x8120:
 								// Application version (FlashApp) or OS version
 								string version = System.Text.Encoding.ASCII.GetString(subfield.Data);
-								// Any byte below 0x41 (letters start there) makes the version
+								// Any control byte (below 0x20) makes the version
 								// print as hex pairs instead of text.
-								if (subfield.Data.Where(t => t < 0x41).Any())
+								if (subfield.Data.Where(t => t < 0x20).Any())
 									version = BitConverter.ToString(subfield.Data);
 								_WriteLine("* Field: Version: " + version, ConsoleColor.Green);
 								break;
