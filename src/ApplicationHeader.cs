@@ -19,15 +19,14 @@ namespace Analyze8EX
 			}
 
 			this.SubFields = new List<Field>();
-			int offset2 = 0;
-			var subField = this._initial;
+			int subFieldOffset = 0;
 			// Each step advances by the subfield's header plus data length, so a zero-length
 			// subfield still moves forward by its header.
-			while (offset2 < this._initial.Data.Length)
+			while (subFieldOffset < this._initial.Data.Length)
 			{
-				subField = new Field(this._initial.Data, offset2);
+				var subField = new Field(this._initial.Data, subFieldOffset);
 				this.SubFields.Add(subField);
-				offset2 += subField.FieldHeaderLength + subField.Data.Length;
+				subFieldOffset += subField.FieldHeaderLength + subField.Data.Length;
 			}
 		}
 
