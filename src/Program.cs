@@ -178,15 +178,15 @@ namespace Analyze8EX
 									var appName = System.Text.Encoding.ASCII.GetString(payload, 0x03, 8).Trim('\0');
 									_WriteLine("** Name: " + appName);
 
-									int appMain = Utilities.GetLEInteger(payload, 0x12, 3);
-									_WriteLine("** Code+Data Offset: " + appMain.ToString("X06"), ConsoleColor.Green);
+									int appCodeDataOffset = Utilities.GetLEInteger(payload, 0x12, 3);
+									_WriteLine("** Code+Data Offset: " + appCodeDataOffset.ToString("X06"), ConsoleColor.Green);
 
 									int appCodeDataLength = Utilities.GetLEInteger(payload, 0x15, 4);
 									_WriteLine("** Code+Data Size: " + appCodeDataLength.ToString("X08"), ConsoleColor.Green);
 
 									// Everything from the code+data offset to the end of the
 									// payload, so this buffer is the relocation target.
-									var appCodeData = payload.Skip(appMain).ToArray();
+									var appCodeData = payload.Skip(appCodeDataOffset).ToArray();
 									if (_saveDataToFiles)
 									{
 										newPath = outputPath + "_codeData.img";
@@ -213,9 +213,9 @@ namespace Analyze8EX
 
 									var relocationTable = new System.Collections.Generic.Dictionary<int, int>();
 									// The relocation table fills the space from 0x2A up to the
-									// code+data offset, six bytes per entry. Example: appMain 0x3C
+									// code+data offset, six bytes per entry. Example: appCodeDataOffset 0x3C
 									// gives (0x3C-0x2A)/6 = 3 entries.
-									for (int i = 0; i < (appMain - 0x002A) / 6; i++)
+									for (int i = 0; i < (appCodeDataOffset - 0x002A) / 6; i++)
 									{
 										int relocationOffset = Utilities.GetLEInteger(payload, 0x2A + (i * 6) + 0, 3);
 										int relocationData = Utilities.GetLEInteger(payload, 0x2A + (i * 6) + 3, 3);
