@@ -79,7 +79,7 @@ namespace Analyze8EX
 				byte variableTypeId = rawdata[49];
 				// Type bytes outside the enum are shown as Unknown while the raw byte is still
 				// printed.
-				var variableType = (VariableType)(Enum.IsDefined(typeof(VariableType), variableTypeId) ? variableTypeId : 0x00);
+				var variableType = Enum.IsDefined(typeof(VariableType), variableTypeId) ? (VariableType)variableTypeId : VariableType.Unknown;
 				_WriteLine(string.Format("* Variable type: {0} ({1})", variableType, variableTypeId.ToString("X02")), ConsoleColor.Green);
 
 				int variableSize = Utilities.GetLEInteger(rawdata, 74, 4);
@@ -138,7 +138,7 @@ namespace Analyze8EX
 								byte hardwareVersion = subfield.Data.FirstOrDefault();
 								// An empty field gives 0 from FirstOrDefault, which maps to
 								// TI83Plus.
-								var hardwareVersionEnum = (HardwareVersion)(Enum.IsDefined(typeof(HardwareVersion), hardwareVersion) ? hardwareVersion : 0xFF);
+								var hardwareVersionEnum = Enum.IsDefined(typeof(HardwareVersion), hardwareVersion) ? (HardwareVersion)hardwareVersion : HardwareVersion.Unknown;
 								_WriteLine(string.Format("* Field: Minimum Hardware Version: {0} ({1})", hardwareVersionEnum, hardwareVersion), ConsoleColor.Green);
 								break;
 							case 0x80C0:
