@@ -109,8 +109,8 @@ namespace Analyze8EX
 							case 0x8010:
 							case 0x8110:
 								// Key ID
-								int keyId = ((subfield.Data[0] << 8) | subfield.Data[1]);
-								_WriteLine(string.Format("* Field: Key ID: " + keyId.ToString("X04")), ConsoleColor.Green);
+								int keyId = (subfield.Data[0] << 8) | subfield.Data[1];
+								_WriteLine("* Field: Key ID: " + keyId.ToString("X04"), ConsoleColor.Green);
 								break;
 							case 0x8020:
 							case 0x8120:
